@@ -86,8 +86,8 @@ namespace TorteRo
         private static readonly TelvaVioExpressionWeight[][] profiles = new[]
         {
             new TelvaVioExpressionWeight[0],
-            new[]{B("worry",.75f),B("brow_up",.25f),E("surprise",.85f),M("triangle",.6f)}, // hurt
             new[]{B("worry",.85f),B("serious",.25f),E("focus",.45f),M("clench",.8f)}, // frightened
+            new[]{B("worry",.75f),B("brow_up",.25f),E("surprise",.85f),M("triangle",.6f)}, // hurt
             new[]{B("happy_brows",.45f),E("smile_eyes",.65f),M("smile",.85f)}, // happy
             new[]{B("brow_up",.65f),E("surprise",.9f),M("o",.65f)}, // surprised
             new[]{B("happy_brows",.65f),E("smile_eyes",.85f),M("laugh",.85f)}, // veryHappy

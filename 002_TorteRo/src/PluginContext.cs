@@ -17,7 +17,8 @@ public enum AttentionKind { Player, Enemy, Item }
 public enum TelvaVioExpression : byte
 {
     // Keep persisted/network bucket identities stable.
-    Neutral, Frightened, Hurt, Happy, Surprised, VeryHappy, Dead
+    Neutral, Frightened, Hurt, Happy, Surprised, VeryHappy, Dead,
+    Content = Happy
 }
 
 public struct TelvaVioExpressionRecord
