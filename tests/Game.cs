@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using Example;
+using GameNetcodeStuff;
+using TorteRo;
+using UnityEngine;
+
+namespace Tests;
+
+/// <summary>
+/// A session started as the example starts it: the game's part, then the plugin through the
+/// stand-in Chainloader, run until the four suits are registered. Log holds everything printed.
+/// </summary>
+public sealed class Game : IDisposable
+{
+    public readonly World World;
+    public readonly StringWriter Log = new StringWriter();
+    public readonly string Folder;
+    private readonly TextWriter console = Console.Out;
+
+    public Game(bool load = true, string folder = null, string mode = "solo", int port = 0)
+    {
+        Console.SetOut(Log);
+        Folder = folder ?? Path.Combine(Path.GetTempPath(), "torteros-tests", Guid.NewGuid().ToString("N"));
+        World = new World(mode, port, Folder, Log);
+        if (!load) return;
+        World.LoadPlugin();
+        Until(() => Log.ToString().Contains("suits loaded and registered"), 2f);
+    }
+
+    public PlayerControllerB P(int i) => World.Players[i];
+    public TelvaVioBody Body(int i) => P(i).GetComponent<TelvaVioBody>();
+    public GameObject Model(int i) => Body(i) ? Body(i).replacementModel : null;
+    public TelvaVioReactionFace Face(int i) => Model(i).GetComponent<TelvaVioReactionFace>();
+    public void Run(float seconds) => World.Run(seconds);
+
+    /// <summary>Runs the commands, then the given seconds; returns what was printed meanwhile.</summary>
+    public string Do(float seconds, params string[] commands)
+    {
+        var start = Log.ToString().Length;
+        foreach (var command in commands) World.Execute(command);
+        Run(seconds);
+        return Log.ToString().Substring(start);
+    }
+
+    /// <summary>Runs frames until the condition holds or the seconds pass.</summary>
+    public bool Until(Func<bool> condition, float seconds)
+    {
+        for (var t = 0f; t < seconds; t += World.FrameSeconds)
+        {
+            if (condition()) return true;
+            World.Step();
+        }
+        return condition();
+    }
+
+    public static SkinnedMeshRenderer Renderer(GameObject model, string path = "Body") => model.transform.Find(path).GetComponent<SkinnedMeshRenderer>();
+
+    public static float Shape(GameObject model, string shape, string path = "Body")
+    {
+        var renderer = Renderer(model, path);
+        return renderer.GetBlendShapeWeight(renderer.sharedMesh.GetBlendShapeIndex(shape));
+    }
+
+    public static Transform Bone(GameObject model, HumanBodyBones bone) => model.GetComponent<Animator>().GetBoneTransform(bone);
+
+    public void Dispose()
+    {
+        World.Close();
+        Console.SetOut(console);
+    }
+}
