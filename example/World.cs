@@ -79,12 +79,12 @@ public sealed class World
 
     private ulong LocalId => Network.IsListening ? Network.LocalClientId : 0UL;
 
-    // Player N belongs to client N; the players of connected clients are controlled.
+    // Player N belongs to client N; the players of connected clients are controlled, and in solo
+    // all four are present.
     private void MarkControlled()
     {
         foreach (var p in Players)
-            if (p.isPlayerControlled != (p.playerClientId == LocalId || Network.IsListening && Network.ConnectedClientsIds.Contains(p.playerClientId)))
-                p.isPlayerControlled = !p.isPlayerControlled;
+            p.isPlayerControlled = !Network.IsListening || Network.ConnectedClientsIds.Contains(p.playerClientId);
         var local = Players[(int)Math.Min(LocalId, 3)];
         Round.localPlayerController = local;
         foreach (var p in Players) p.gameplayCamera.enabled = p == local;

@@ -73,11 +73,8 @@ public static class TelvaVioAttention
         var round = StartOfRound.Instance;
         if (round && round.allPlayerScripts != null)
             foreach (var other in round.allPlayerScripts)
-            {
-                // SpokeWithin is asked first so every player's last speech time stays current.
-                if (!other || other == wearer || !TelvaVioVoiceActivity.SpokeWithin(other, Plugin.SpeechPauseHold.Value) || !other.isPlayerControlled || other.isPlayerDead) continue;
-                Nearest(eye, forward, other.playerEye ? other.playerEye.position : other.transform.position + Vector3.up * 1.6f, Plugin.TalkingPlayersRange.Value, ref best, ref point);
-            }
+                if (other && other != wearer && TelvaVioVoiceActivity.SpokeWithin(other, Plugin.SpeechPauseHold.Value))
+                    Nearest(eye, forward, other.playerEye ? other.playerEye.position : other.transform.position + Vector3.up * 1.6f, Plugin.TalkingPlayersRange.Value, ref best, ref point);
         if (best < float.MaxValue) return true;
         kind = AttentionKind.Enemy;
         foreach (var enemy in TelvaVioSceneCache.Enemies(now))
