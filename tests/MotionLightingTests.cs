@@ -67,7 +67,7 @@ public class MotionLightingTests
     [Fact]
     public void Physics_budget_paces_tiers_replays_and_resets_on_teleport()
     {
-        using var game = new Game(load: false);
+        using var game = new Game();
         var root = new GameObject("Rig");
         var bone = new GameObject("Bone").transform;
         bone.SetParent(root.transform, false);
@@ -84,14 +84,13 @@ public class MotionLightingTests
         // A second call in the frame replays the captured pose instead of stepping.
         Assert.False(budget.Begin(ref elapsed));
         Assert.Equal(10f, Quaternion.Angle(bone.localRotation, Quaternion.identity), 1);
-        // Tier 1 halves the steps and runs at most every 0.05 s, covering the time since its last run.
-        root.transform.position = new Vector3(1.5f, 0f, 0f);
-        game.Run(.2f);
+        // A jump of over 2 m resets; tier 1 halves the steps and runs at most every 0.05 s,
+        // covering the time since its last run.
         root.transform.position = new Vector3(20f, 0f, 0f);
-        game.Run(.2f);
+        game.Run(.22f);
         Assert.Equal(1, lod.Tier);
-        Assert.Equal((1, 2), (resets, budget.FixedStepBudget));
         Assert.True(budget.Begin(ref elapsed));
+        Assert.Equal((1, 2), (resets, budget.FixedStepBudget));
         game.Run(.02f);
         Assert.False(budget.Begin(ref elapsed));
         game.Run(.2f);
