@@ -240,6 +240,8 @@ public sealed class World
                     masked.mimickingPlayer = mimicked;
                 }
                 masked.SetSuit(mimicked.currentSuitID);
+                var shown = masked.GetComponentsInChildren<TelvaVioOutfitState>().LastOrDefault(o => o.transform.parent == masked.transform);
+                output.WriteLine($"masked enemy of P{mimicked.playerClientId} shows {(shown ? shown.name + " mask=" + shown.AlternateMask : "its own suit")}");
                 break;
             case "set": SetField(P(a[1]), a[2], Rest(3)); break;
             case "world":
@@ -323,12 +325,13 @@ public sealed class World
         var view = body.replacementViewModel ? body.replacementViewModel.GetComponent<TelvaVioViewModelPose>() : null;
         var shadow = body.replacementModelShadow ? body.replacementModelShadow.GetComponent<TelvaVioShadowPose>() : null;
         var lighting = model.GetComponent<TelvaVioAdaptiveLighting>();
+        var chain = model.GetComponent<TelvaVioSecondaryMotion>().chains[0].bones[0];
         return line + $" expr={state.Expression} reaction={state.Reaction} strength={state.Strength}"
             + $" mask={model.GetComponent<TelvaVioOutfitState>().AlternateMask} stars={state.Reaction == TelvaVioReaction.Stars}"
             + $" hearts={state.Reaction == TelvaVioReaction.Hearts} gaze={attention} weight={gaze:F2}"
             + $" head={Turn(HumanBodyBones.Head) + Turn(HumanBodyBones.Neck):F1} eyes={Turn(HumanBodyBones.LeftEye):F1}"
             + $" lod={model.GetComponent<GarneNexLod>().Tier} face=[{string.Join(",", shapes)}]"
             + $" view={(view ? view.BindingStatus : "none")} shadow={(shadow ? shadow.CopiedBones : 0)}"
-            + $" light={(lighting ? lighting.Context : -1)}";
+            + $" light={(lighting ? lighting.Context : -1)} chain={Quaternion.Angle(chain.localRotation, Quaternion.identity):F1}";
     }
 }
