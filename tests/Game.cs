@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Example;
 using GameNetcodeStuff;
 using TorteRo;
@@ -50,6 +52,20 @@ public sealed class Game : IDisposable
         {
             if (condition()) return true;
             World.Step();
+        }
+        return condition();
+    }
+
+    /// <summary>Like Until, but at the example's pace of wall time, so other processes keep up.</summary>
+    public bool Live(Func<bool> condition, float seconds)
+    {
+        var clock = Stopwatch.StartNew();
+        for (var frame = 1; frame * World.FrameSeconds <= seconds; frame++)
+        {
+            if (condition()) return true;
+            World.Step();
+            var ahead = frame * World.FrameSeconds * 1000 - clock.ElapsedMilliseconds;
+            if (ahead > 0) Thread.Sleep((int)ahead);
         }
         return condition();
     }
