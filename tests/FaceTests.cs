@@ -33,13 +33,7 @@ public class FaceTests
         Assert.False(corpse.GetComponent<TelvaVioReactionFace>().enabled);
     }
 
-    private static float AngerOpacity(GameObject model)
-    {
-        var renderer = Game.Renderer(model);
-        var block = new MaterialPropertyBlock();
-        renderer.GetPropertyBlock(block, Array.FindIndex(renderer.sharedMaterials, m => m.name.Contains("_AngerMark_")));
-        return block.GetFloat("_GflOpacity");
-    }
+    private static float AngerOpacity(GameObject model) => Game.SlotFloat(model, "_AngerMark_", "_GflOpacity");
 
     [Fact]
     public void Botan_gets_angry_fires_loves_guns_and_laughs()

@@ -78,6 +78,15 @@ public sealed class Game : IDisposable
         return renderer.GetBlendShapeWeight(renderer.sharedMesh.GetBlendShapeIndex(shape));
     }
 
+    /// <summary>A float of the property block on the material slot whose name holds the text.</summary>
+    public static float SlotFloat(GameObject model, string material, string property)
+    {
+        var renderer = Renderer(model);
+        var block = new MaterialPropertyBlock();
+        renderer.GetPropertyBlock(block, Array.FindIndex(renderer.sharedMaterials, m => m.name.Contains(material)));
+        return block.GetFloat(property);
+    }
+
     public static Transform Bone(GameObject model, HumanBodyBones bone) => model.GetComponent<Animator>().GetBoneTransform(bone);
 
     public void Dispose()

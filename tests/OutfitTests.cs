@@ -12,13 +12,7 @@ public class OutfitTests
 {
     private static int Mask(Game game) => game.Model(0).GetComponent<TelvaVioOutfitState>().AlternateMask;
 
-    private static float Visibility(GameObject model, string material)
-    {
-        var renderer = Game.Renderer(model);
-        var block = new MaterialPropertyBlock();
-        renderer.GetPropertyBlock(block, Array.FindIndex(renderer.sharedMaterials, m => m.name == material));
-        return block.GetFloat("_TelvaVioOutfitVisibility");
-    }
+    private static float Visibility(GameObject model, string material) => Game.SlotFloat(model, material, "_TelvaVioOutfitVisibility");
 
     [Fact]
     public void Hotkeys_change_the_mask_shapes_and_slots_and_the_corpse_keeps_the_outfit()
