@@ -42,8 +42,6 @@ public class NetworkManager : MonoBehaviour
     public ushort Port { get; set; }
     public bool IsListening { get; private set; }
     public bool IsServer { get; private set; }
-    public bool IsHost => IsServer;
-    public bool IsClient { get; private set; }
     public ulong LocalClientId { get; private set; }
     public IReadOnlyList<ulong> ConnectedClientsIds => ids;
     public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => clients;
@@ -130,7 +128,7 @@ public class NetworkManager : MonoBehaviour
         s.Server?.Close();
         foreach (var c in connections.Values) c.Close();
         connections.Clear(); clients.Clear(); ids.Clear();
-        IsListening = IsServer = IsClient = connected = false;
+        IsListening = IsServer = connected = false;
         LocalClientId = 0;
         CustomMessagingManager = null;
     }
@@ -138,7 +136,7 @@ public class NetworkManager : MonoBehaviour
     private Session Begin(bool server)
     {
         session = new Session { NextId = 1 };
-        IsListening = IsClient = true;
+        IsListening = true;
         IsServer = server;
         LocalClientId = 0;
         CustomMessagingManager = new CustomMessagingManager(this);

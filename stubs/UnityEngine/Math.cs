@@ -18,19 +18,10 @@ public static class Mathf
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float MoveTowards(float current, float target, float maxDelta) =>
-        Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
     public static float Sqrt(float v) => MathF.Sqrt(v);
     public static float Exp(float v) => MathF.Exp(v);
-    public static float Pow(float a, float b) => MathF.Pow(a, b);
-    public static float Sin(float v) => MathF.Sin(v);
-    public static float Cos(float v) => MathF.Cos(v);
-    public static float Acos(float v) => MathF.Acos(v);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Sign(float v) => v >= 0f ? 1f : -1f;
     public static int RoundToInt(float v) => (int)MathF.Round(v);
-    public static int FloorToInt(float v) => (int)MathF.Floor(v);
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1e-45f * 8f);
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -42,9 +33,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 up => new Vector3(0, 1, 0);
     public static Vector3 down => new Vector3(0, -1, 0);
     public static Vector3 right => new Vector3(1, 0, 0);
-    public static Vector3 left => new Vector3(-1, 0, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
-    public static Vector3 back => new Vector3(0, 0, -1);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -73,7 +62,6 @@ public struct Vector3 : IEquatable<Vector3>
         var turn = Quaternion.SlerpUnclamped(Quaternion.identity, Quaternion.FromToRotation(a, b), t);
         return turn * (a / ma) * (ma + (mb - ma) * t);
     }
-    public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Project(Vector3 v, Vector3 n)
     { var s = n.sqrMagnitude; return s < Mathf.Epsilon ? zero : n * (Dot(v, n) / s); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
@@ -137,7 +125,6 @@ public struct Quaternion
     /// <summary>Unity's order: z, then x, then y, about the fixed axes.</summary>
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -194,7 +181,6 @@ public struct Quaternion
     }
 
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
     {
         var d = Dot(a, b);
@@ -210,12 +196,6 @@ public struct Quaternion
         return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
     }
 
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-    {
-        var angle = Angle(from, to);
-        return angle < 1e-4f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegrees / angle));
-    }
-
     public static float Angle(Quaternion a, Quaternion b)
     {
         var d = Mathf.Min(Mathf.Abs(Dot(a.normalized, b.normalized)), 1f);
@@ -229,8 +209,6 @@ public struct Quaternion
 public struct Matrix4x4
 {
     public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
 
     public float this[int row, int column]
     {

@@ -77,7 +77,6 @@ public sealed class GameObject : Object
     internal bool inScene = true;
     private bool active = true;
     public int layer;
-    public string tag = "Untagged";
 
     public GameObject() : this("New Game Object") { }
     public GameObject(string name)
@@ -207,7 +206,6 @@ public sealed class Coroutine : YieldInstruction
     {
         AsyncOperation op => op.isDone,
         Coroutine c => c.done,
-        WaitForSeconds w => Time.time >= w.until,
         _ => true,
     };
 
@@ -223,18 +221,10 @@ public sealed class Coroutine : YieldInstruction
             if (!more) { stack.Pop(); continue; }
             if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
             waiting = top.Current;
-            if (waiting is WaitForSeconds w) w.until = Time.time + w.seconds;
             return;
         }
         done = true;
     }
-}
-
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float seconds;
-    internal float until;
-    public WaitForSeconds(float seconds) { this.seconds = seconds; }
 }
 
 public class MonoBehaviour : Behaviour
@@ -249,8 +239,6 @@ public class MonoBehaviour : Behaviour
         if (!c.done) EngineLoop.coroutines.Add(c);
         return c;
     }
-
-    public void StopAllCoroutines() => EngineLoop.coroutines.RemoveAll(c => c.owner == this);
 }
 
 public class Transform : Component, IEnumerable
@@ -262,9 +250,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localScale = Vector3.one;
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
-    public Transform root => parentTransform ? parentTransform.root : this;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
     public void SetParent(Transform value, bool worldPositionStays = true)
@@ -289,7 +274,6 @@ public class Transform : Component, IEnumerable
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
-    public Vector3 eulerAngles { set => rotation = Quaternion.Euler(value); }
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
@@ -302,10 +286,6 @@ public class Transform : Component, IEnumerable
         }
     }
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-    public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-    public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     public bool IsChildOf(Transform other)
     {
@@ -331,7 +311,6 @@ public static class Time
     public static float time { get; internal set; }
     public static float unscaledTime { get; internal set; }
     public static float deltaTime { get; internal set; }
-    public static float unscaledDeltaTime => deltaTime;
     public static int frameCount { get; internal set; }
 }
 
@@ -342,7 +321,6 @@ public static class Application
 
 public static class Debug
 {
-    public static void Log(object message) => Console.Out.WriteLine("[Debug: Unity] " + message);
     public static void LogWarning(object message) => Console.Out.WriteLine("[Warning: Unity] " + message);
     public static void LogError(object message) => Console.Out.WriteLine("[Error: Unity] " + message);
     public static void LogException(Exception e) => Console.Out.WriteLine("[Error: Unity] " + e);
@@ -460,13 +438,11 @@ public static class EngineLoop
         obj.destroyed = true;
     }
 
-    /// <summary>Destroys every scene object and restarts time, as a new scene would.</summary>
+    /// <summary>Destroys every scene object, as leaving the scene would; time runs on, as in one process.</summary>
     public static void Reset()
     {
         foreach (var go in scene.Where(g => g && !g.transform.parent).ToList()) DestroyNow(go);
         scene.Clear(); colliders.Clear(); coroutines.Clear(); pendingDestroy.Clear(); behaviours.Clear();
-        Time.time = Time.unscaledTime = Time.deltaTime = 0f;
-        Time.frameCount = 0;
     }
 }
 
@@ -489,7 +465,7 @@ internal static class Cloner
 
     private static GameObject Copy(GameObject source, Transform parent, Dictionary<Object, Object> map, bool isRoot)
     {
-        var go = new GameObject(isRoot ? source.name + "(Clone)" : source.name) { layer = source.layer, tag = source.tag };
+        var go = new GameObject(isRoot ? source.name + "(Clone)" : source.name) { layer = source.layer };
         if (!source.activeSelf) go.SetActive(false);
         map[source] = go; map[source.transform] = go.transform;
         go.transform.SetParent(parent, false);

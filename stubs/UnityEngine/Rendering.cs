@@ -24,7 +24,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, Vector4> values = new Dictionary<int, Vector4>();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(int id, float value) => values[id] = new Vector4(value, 0, 0, 0);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
@@ -168,17 +167,13 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Transform transform => collider ? collider.transform : null;
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-
         /// <summary>Hits against enabled box colliders on the mask's layers; a box holding the origin is not hit.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
+            float maxDistance = Mathf.Infinity, int layerMask = -5)
         {
             var count = 0;
             var dir = direction.normalized;
@@ -203,9 +198,8 @@ namespace UnityEngine
                 }
                 if (!hit || near > far || near <= 0f) continue;
                 var point = box.transform.localToWorldMatrix.MultiplyPoint3x4(o + d * near);
-                var distance = (point - origin).magnitude;
-                if (distance > maxDistance) continue;
-                results[count++] = new RaycastHit { collider = box, point = point, distance = distance };
+                if ((point - origin).magnitude > maxDistance) continue;
+                results[count++] = new RaycastHit { collider = box };
             }
             return count;
         }
