@@ -178,7 +178,10 @@ public sealed class AssetBundle : Object
         var instance = Activator.CreateInstance(type, true);
         var fields = Cloner.SerializedFields(type).ToList();
         foreach (var property in v.EnumerateObject())
-            fields.First(f => f.Name == property.Name).SetValue(instance, Read(property.Value, fields.First(f => f.Name == property.Name).FieldType, byName));
+        {
+            var field = fields.First(f => f.Name == property.Name);
+            field.SetValue(instance, Read(property.Value, field.FieldType, byName));
+        }
         return instance;
     }
 
