@@ -32,6 +32,7 @@ public sealed class World
     public BaseUnityPlugin Plugin { get; private set; }
     public float Waiting;
     private readonly TextWriter output;
+    private readonly bool solo;
 
     /// <summary>mode: solo, host or client; port: loopback TCP port of the host.</summary>
     public World(string mode, int port, string gameFolder, TextWriter output)
@@ -51,7 +52,9 @@ public sealed class World
         Round.allPlayerScripts = Players;
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         Network.Port = (ushort)port;
-        if (mode == "host" && !Network.StartHost() || mode == "client" && !Network.StartClient())
+        // Solo play is a host with no clients, as in the game; its four players are all present.
+        solo = mode == "solo";
+        if (mode != "client" && !Network.StartHost() || mode == "client" && !Network.StartClient())
             throw new InvalidOperationException("The network did not start on port " + port + ".");
         EngineLoop.FrameStarted += MarkControlled;
         MarkControlled();
@@ -77,14 +80,14 @@ public sealed class World
         ModelReplacementAPI.Reset();
     }
 
-    private ulong LocalId => Network.IsListening ? Network.LocalClientId : 0UL;
+    private ulong LocalId => Network.LocalClientId;
 
     // Player N belongs to client N; the players of connected clients are controlled, and in solo
     // all four are present.
     private void MarkControlled()
     {
         foreach (var p in Players)
-            p.isPlayerControlled = !Network.IsListening || Network.ConnectedClientsIds.Contains(p.playerClientId);
+            p.isPlayerControlled = solo || Network.ConnectedClientsIds.Contains(p.playerClientId);
         var local = Players[(int)Math.Min(LocalId, 3)];
         Round.localPlayerController = local;
         foreach (var p in Players) p.gameplayCamera.enabled = p == local;
