@@ -54,7 +54,7 @@ public sealed class World
         Network.Port = (ushort)port;
         // Solo play is a host with no clients, as in the game; its four players are all present.
         solo = mode == "solo";
-        if (mode != "client" && !Network.StartHost() || mode == "client" && !Network.StartClient())
+        if (!(mode == "client" ? Network.StartClient() : Network.StartHost()))
             throw new InvalidOperationException("The network did not start on port " + port + ".");
         EngineLoop.FrameStarted += MarkControlled;
         MarkControlled();
@@ -80,15 +80,13 @@ public sealed class World
         ModelReplacementAPI.Reset();
     }
 
-    private ulong LocalId => Network.LocalClientId;
-
     // Player N belongs to client N; the players of connected clients are controlled, and in solo
     // all four are present.
     private void MarkControlled()
     {
         foreach (var p in Players)
             p.isPlayerControlled = solo || Network.ConnectedClientsIds.Contains(p.playerClientId);
-        var local = Players[(int)Math.Min(LocalId, 3)];
+        var local = Players[(int)Math.Min(Network.LocalClientId, 3)];
         Round.localPlayerController = local;
         foreach (var p in Players) p.gameplayCamera.enabled = p == local;
     }
