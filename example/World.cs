@@ -33,6 +33,7 @@ public sealed class World
     public float Waiting;
     private readonly TextWriter output;
     private readonly bool solo;
+    private Action afterFrame;
 
     /// <summary>mode: solo, host or client; port: loopback TCP port of the host.</summary>
     public World(string mode, int port, string gameFolder, TextWriter output)
@@ -42,12 +43,7 @@ public sealed class World
         Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         new GameObject("HUDManager").AddComponent<HUDManager>();
         Round.unlockablesList = new UnlockablesList();
-        for (var i = 0; i < Suits.Length; i++)
-        {
-            Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = Suits[i] });
-            var rack = new GameObject("Suit " + Suits[i]).AddComponent<UnlockableSuit>();
-            rack.suitID = i;
-        }
+        foreach (var suit in Suits) Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = suit });
         for (var i = 0; i < Players.Length; i++) Players[i] = BuildPlayer(i);
         Round.allPlayerScripts = Players;
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -138,7 +134,13 @@ public sealed class World
     }
 
     /// <summary>Runs one frame of 0.02 s.</summary>
-    public void Step() => EngineLoop.Frame(FrameSeconds);
+    public void Step()
+    {
+        EngineLoop.Frame(FrameSeconds);
+        var then = afterFrame;
+        afterFrame = null;
+        then?.Invoke();
+    }
 
     public void Run(float seconds) { for (var i = 0; i < Mathf.RoundToInt(seconds / FrameSeconds); i++) Step(); }
 
@@ -241,8 +243,12 @@ public sealed class World
                     masked.mimickingPlayer = mimicked;
                 }
                 masked.SetSuit(mimicked.currentSuitID);
-                var shown = masked.GetComponentsInChildren<TelvaVioOutfitState>().LastOrDefault(o => o.transform.parent == masked.transform);
-                output.WriteLine($"masked enemy of P{mimicked.playerClientId} shows {(shown ? shown.name + " mask=" + shown.AlternateMask : "its own suit")}");
+                // A replaced copy goes during the next frame, so what the enemy shows is read once that frame has ended.
+                afterFrame += () =>
+                {
+                    var shown = masked.GetComponentsInChildren<TelvaVioOutfitState>().LastOrDefault(o => o.transform.parent == masked.transform);
+                    output.WriteLine($"masked enemy of P{mimicked.playerClientId} shows {(shown ? shown.name + " mask=" + shown.AlternateMask : "its own suit")}");
+                };
                 break;
             case "set": SetField(P(a[1]), a[2], Rest(3)); break;
             case "world":
@@ -266,7 +272,7 @@ public sealed class World
         var item = new GameObject(name).AddComponent<T>();
         item.transform.position = position;
         item.scrapValue = value;
-        item.itemProperties = new Item { itemName = name, isScrap = value > 0 };
+        item.itemProperties = new Item { isScrap = value > 0 };
         return item;
     }
 

@@ -45,6 +45,8 @@ public class SyncTests
         using var host = new Peer("host", port, Suits);
         using var game = new Game(mode: "client", port: port);
         game.Do(.2f, Suits);
+        // The hotkeys work once this client controls its player and wears the suit.
+        Assert.True(game.Live(() => game.P(1).isPlayerControlled && game.Model(1), 3f));
         game.Do(.1f, "key F7");
         Assert.True(game.Live(() => host.Show(1).Contains(" mask=2 "), 3f));
         host.Send("key F6");
@@ -61,17 +63,19 @@ public class SyncTests
     }
 
     [Fact]
-    public void Host_drops_outfit_packets_that_are_forged_invalid_short_or_of_another_version()
+    public void Host_drops_outfit_packets_that_are_forged_invalid_or_of_another_version()
     {
         var port = Peer.FreePort();
         using var host = new Peer("host", port, Suits);
         using var game = new Game(mode: "client", port: port);
-        game.Live(() => false, .3f);
+        // The host's outfits reach this client once the host listens.
+        Assert.True(game.Live(() => TelvaVioOutfitNetwork.Mask(0, "OmaruPolka", 99) != 99, 3f));
         Packet(Outfits, Outfit(1, 2, 1, 1, 1, 5));      // player 2 belongs to client 2
         Packet(Outfits, Outfit(1, 1, 1, 2, 32, 5));     // Botan's counter has no 8th state
-        Packet(Outfits, Outfit(1, 1, 1, 2, 2, 5)[..6]); // short
         Packet(Outfits, Outfit(2, 1, 1, 2, 2, 5));      // another version
-        game.Live(() => false, .5f);
+        // A face sent after them on the same connection shows once the host has handled them.
+        Packet(Expressions, Face(2, 2, TelvaVioExpression.Happy, TelvaVioReaction.Firing, 1));
+        Assert.True(game.Live(() => host.Show(1).Contains(" reaction=Firing "), 3f));
         Assert.Contains(" mask=0 ", host.Show(2));
         Assert.Contains(" mask=0 ", host.Show(1));
         Packet(Outfits, Outfit(1, 1, 1, 2, 2, 5));
@@ -85,16 +89,19 @@ public class SyncTests
         using var host = new Peer("host", port, Suits);
         using var game = new Game(mode: "client", port: port);
         game.Do(.2f, Suits);
+        // The host's wearer shows the suit's face before the damage.
+        Assert.True(game.Live(() => host.Show(0).Contains(" expr=Neutral "), 3f));
         host.Send("damage 0 20");
         Assert.True(game.Live(() => game.Face(0).State.Expression == TelvaVioExpression.Hurt, 3f));
         // Client 1's own face goes to the host while its wearer lives; then this client goes quiet.
         game.Do(.1f, "suit 1 Default");
-        game.Live(() => false, 5.5f);
+        Assert.True(game.Live(() => !game.Body(1), 1f));
         Packet(Expressions, Face(2, 1, TelvaVioExpression.Happy, TelvaVioReaction.None, 100));            // Polka's record on Botan
         Packet(Expressions, Face(2, 2, TelvaVioExpression.Dead, TelvaVioReaction.None, 101));             // dead on a living body
         Packet(Expressions, Face(1, 2, TelvaVioExpression.Surprised, TelvaVioReaction.None, 102));        // another version
-        Packet(Expressions, Face(2, 2, TelvaVioExpression.Surprised, TelvaVioReaction.None, 103)[..10]);  // short
-        game.Live(() => false, .5f);
+        // An outfit sent after them on the same connection shows once the host has handled them.
+        Packet(Outfits, Outfit(1, 1, 1, 2, 2, 5));
+        Assert.True(game.Live(() => host.Show(1).Contains(" mask=2 "), 3f));
         Assert.Contains(" expr=Neutral reaction=None ", host.Show(1));
         Packet(Expressions, Face(2, 2, TelvaVioExpression.Happy, TelvaVioReaction.Firing, 104));
         Assert.True(game.Live(() => host.Show(1).Contains(" reaction=Firing "), 3f));

@@ -58,7 +58,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -69,11 +68,10 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            var metadata = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            var metadata = GetType().GetCustomAttribute<BepInPlugin>();
+            Info = new PluginInfo { Metadata = metadata };
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
     }
 }
@@ -90,11 +88,6 @@ namespace BepInEx.Bootstrap
         {
             var log = new ManualLogSource("BepInEx");
             var metadata = pluginType.GetCustomAttribute<BepInPlugin>();
-            if (metadata == null || !typeof(BaseUnityPlugin).IsAssignableFrom(pluginType))
-            {
-                log.LogError(pluginType.FullName + " is not a BepInEx plugin.");
-                return null;
-            }
             var missing = pluginType.GetCustomAttributes<BepInDependency>()
                 .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !PluginInfos.ContainsKey(d.DependencyGUID))
                 .Select(d => d.DependencyGUID).ToList();
@@ -155,7 +148,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T min, T max)
         {
-            if (min.CompareTo(max) > 0) throw new ArgumentException("min must not be greater than max");
             this.min = min;
             this.max = max;
         }
@@ -218,14 +210,12 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new();
         private readonly Dictionary<ConfigDefinition, string> orphans = new();
 
-        public ConfigFile(string path, bool saveOnInit) : this(path, saveOnInit, null) { }
-
-        internal ConfigFile(string path, bool saveOnInit, BepInPlugin owner)
+        internal ConfigFile(string path, BepInPlugin owner)
         {
             this.path = path;
             this.owner = owner;
             if (File.Exists(path)) Read();
-            if (saveOnInit) Save();
+            Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
@@ -233,12 +223,9 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            var t = typeof(T);
-            if (t != typeof(bool) && t != typeof(int) && t != typeof(float) && t != typeof(string) && !t.IsEnum)
-                throw new ArgumentException("Unsupported setting type " + t.Name);
             var definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out var existing))
-                return existing as ConfigEntry<T> ?? throw new ArgumentException($"[{section}] {key} is already bound with another type.");
+                return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription ?? new ConfigDescription(""));
             if (orphans.Remove(definition, out var text) && TryParse(text, out T fromFile)) entry.Load(fromFile);
             entries[definition] = entry;
@@ -270,8 +257,8 @@ namespace BepInEx.Configuration
         internal void Save()
         {
             var sb = new StringBuilder();
-            sb.AppendLine(owner != null ? $"## Settings file was created by plugin {owner.Name} v{owner.Version}" : "## Settings file");
-            if (owner != null) sb.AppendLine("## Plugin GUID: " + owner.GUID);
+            sb.AppendLine($"## Settings file was created by plugin {owner.Name} v{owner.Version}");
+            sb.AppendLine("## Plugin GUID: " + owner.GUID);
             var all = entries.Keys.Concat(orphans.Keys).OrderBy(d => d.Section, StringComparer.Ordinal).ThenBy(d => d.Key, StringComparer.Ordinal);
             foreach (var group in all.GroupBy(d => d.Section))
             {

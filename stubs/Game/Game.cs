@@ -101,15 +101,13 @@ public class EnemyAI : NetworkBehaviour
 public class MaskedPlayerEnemy : EnemyAI
 {
     public PlayerControllerB mimickingPlayer;
-    public int suitId;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetSuit(int suitId) => this.suitId = suitId;
+    public void SetSuit(int suitId) { }
 }
 
 public class Item : UnityEngine.Object
 {
-    public string itemName;
     public bool isScrap;
 }
 
@@ -170,8 +168,6 @@ public class UnlockablesList : UnityEngine.Object
 
 public class UnlockableSuit : NetworkBehaviour
 {
-    public int suitID;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SwitchSuitForPlayer(PlayerControllerB player, int suitID, bool playAudio = true) => player.currentSuitID = suitID;
 }

@@ -21,10 +21,7 @@ namespace Unity.Netcode;
 
 public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
-public sealed class NetworkClient
-{
-    public ulong ClientId { get; internal set; }
-}
+public sealed class NetworkClient { }
 
 public class NetworkBehaviour : MonoBehaviour
 {
@@ -85,14 +82,13 @@ public class NetworkManager : MonoBehaviour
 
     public bool StartHost()
     {
-        if (IsListening) { Debug.LogWarning("NetworkManager is already listening."); return false; }
         var listener = new TcpListener(IPAddress.Loopback, Port);
         try { listener.Start(); }
         catch (SocketException e) { Debug.LogError("NetworkManager could not listen on 127.0.0.1:" + Port + ": " + e.Message); return false; }
         Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
         var s = Begin(true);
         s.Listener = listener;
-        clients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+        clients[ServerClientId] = new NetworkClient();
         ids.Add(ServerClientId);
         s.Inbox.Enqueue(() => OnClientConnectedCallback?.Invoke(ServerClientId));
         new Thread(() => AcceptLoop(s)) { IsBackground = true, Name = "Netcode accept" }.Start();
@@ -101,7 +97,6 @@ public class NetworkManager : MonoBehaviour
 
     public bool StartClient()
     {
-        if (IsListening) { Debug.LogWarning("NetworkManager is already listening."); return false; }
         var socket = new TcpClient();
         try { socket.Connect(IPAddress.Loopback, Port); }
         catch (SocketException e) { socket.Dispose(); Debug.LogError("NetworkManager could not connect to 127.0.0.1:" + Port + ": " + e.Message); return false; }
@@ -185,13 +180,12 @@ public class NetworkManager : MonoBehaviour
                     for (int i = 0; i < list.Length; i++) list[i] = reader.ReadUInt64();
                     s.Inbox.Enqueue(() => ClientIds(local, list));
                 }
-                else if (kind == KindNamed)
+                else
                 {
                     string name = reader.ReadString();
                     byte[] payload = reader.ReadBytes(reader.ReadInt32());
                     s.Inbox.Enqueue(() => CustomMessagingManager?.Deliver(name, c.Id, payload));
                 }
-                else throw new IOException("Unknown frame kind " + kind);
             }
         }
         catch (Exception) { }
@@ -201,7 +195,7 @@ public class NetworkManager : MonoBehaviour
     private void HostConnected(Connection c)
     {
         connections[c.Id] = c;
-        clients[c.Id] = new NetworkClient { ClientId = c.Id };
+        clients[c.Id] = new NetworkClient();
         ids.Add(c.Id);
         SendIds();
         OnClientConnectedCallback?.Invoke(c.Id);
@@ -212,7 +206,7 @@ public class NetworkManager : MonoBehaviour
         LocalClientId = local;
         ids.Clear(); ids.AddRange(list);
         clients.Clear();
-        foreach (var id in list) clients[id] = new NetworkClient { ClientId = id };
+        foreach (var id in list) clients[id] = new NetworkClient();
         if (connected) return;
         connected = true;
         OnClientConnectedCallback?.Invoke(local);
@@ -250,15 +244,9 @@ public class NetworkManager : MonoBehaviour
     {
         Connection target;
         if (!IsListening) return;
-        if (IsServer)
-        {
-            if (!connections.TryGetValue(clientId, out target)) return;
-        }
-        else
-        {
-            if (clientId != ServerClientId) { Debug.LogError("A client can only send named messages to the server."); return; }
-            target = session.Server;
-        }
+        // A client sends to the host only.
+        if (!IsServer) target = session.Server;
+        else if (!connections.TryGetValue(clientId, out target)) return;
         target.Send(Frame(w => { w.Write(KindNamed); w.Write(name); w.Write(payload.Length); w.Write(payload); }));
     }
 
@@ -302,10 +290,7 @@ public sealed class FastBufferWriter : IDisposable
     public void WriteValueSafe<T>(in T value) where T : unmanaged
     {
         int size = Unsafe.SizeOf<T>();
-        if (position + size > buffer.Length) throw new OverflowException("Writing past the end of the buffer.");
-        var span = buffer.AsSpan(position, size);
-        MemoryMarshal.Write(span, in value);
-        if (!BitConverter.IsLittleEndian) span.Reverse();
+        MemoryMarshal.Write(buffer.AsSpan(position, size), in value);
         position += size;
     }
 
@@ -321,15 +306,12 @@ public sealed class FastBufferReader
 
     internal FastBufferReader(byte[] buffer) => this.buffer = buffer;
 
-    public bool TryBeginRead(int bytes) => bytes >= 0 && buffer.Length - position >= bytes;
+    public bool TryBeginRead(int bytes) => buffer.Length - position >= bytes;
 
     public void ReadValueSafe<T>(out T value) where T : unmanaged
     {
         int size = Unsafe.SizeOf<T>();
-        if (buffer.Length - position < size) throw new OverflowException("Reading past the end of the buffer.");
-        var bytes = buffer.AsSpan(position, size).ToArray();
-        if (!BitConverter.IsLittleEndian) Array.Reverse(bytes);
-        value = MemoryMarshal.Read<T>(bytes);
+        value = MemoryMarshal.Read<T>(buffer.AsSpan(position, size));
         position += size;
     }
 }

@@ -5,11 +5,10 @@
 // - "assets": asset name -> { "c": [root components], "o": [objects] }; an object is
 //   { "n": name, "p": parent name (default: the root), "t": [local position], "c": [components] }.
 // - a component is { "type": type name (UnityEngine's by short name), field: value, ... }; values
-//   follow the field's type: a Transform/GameObject/Component field takes an object's name, a Mesh
+//   follow the field's type: a Transform or other Component field takes an object's name, a Mesh
 //   a mesh key, a Material a material name, a Vector3 [x,y,z], a [Serializable] class an object.
 // Loads finish at once; their AsyncOperation reports done. CRC arguments are accepted, not checked.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -50,14 +49,12 @@ public sealed class AssetBundle : Object
 {
     private const string Format = "standin-bundle/1";
     private JsonElement root;
-    private readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
     private readonly Dictionary<string, Mesh> meshes = new Dictionary<string, Mesh>();
     private readonly Dictionary<string, Material> materials = new Dictionary<string, Material>();
 
     public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc = 0)
     {
-        try { return new AssetBundleCreateRequest { assetBundle = Parse(File.ReadAllBytes(path)) }; }
-        catch (IOException e) { Debug.LogError("Unable to open archive file: " + path + " (" + e.Message + ")"); return new AssetBundleCreateRequest(); }
+        return new AssetBundleCreateRequest { assetBundle = Parse(File.ReadAllBytes(path)) };
     }
 
     public static AssetBundleCreateRequest LoadFromStreamAsync(Stream stream, uint crc = 0)
@@ -71,8 +68,8 @@ public sealed class AssetBundle : Object
     public static AssetBundleRecompressOperation RecompressAssetBundleAsync(string inputPath, string outputPath,
         BuildCompression method, uint expectedCRC = 0, ThreadPriority priority = ThreadPriority.Low)
     {
-        try { File.Copy(inputPath, outputPath, true); return new AssetBundleRecompressOperation { success = true, humanReadableResult = "Success" }; }
-        catch (Exception e) { return new AssetBundleRecompressOperation { humanReadableResult = e.Message }; }
+        File.Copy(inputPath, outputPath, true);
+        return new AssetBundleRecompressOperation { success = true, humanReadableResult = "Success" };
     }
 
     private static AssetBundle Parse(byte[] data)
@@ -84,7 +81,6 @@ public sealed class AssetBundle : Object
                 return new AssetBundle { root = doc.RootElement, name = "bundle" };
         }
         catch (JsonException) { }
-        catch (ArgumentException) { }
         Debug.LogError("Failed to decompress data for the AssetBundle 'Memory'.");
         return null;
     }
@@ -93,7 +89,6 @@ public sealed class AssetBundle : Object
 
     public Object LoadAsset(string name)
     {
-        if (loaded.TryGetValue(name, out var asset)) return asset;
         if (!root.GetProperty("assets").TryGetProperty(name, out var spec)) return null;
         var go = new GameObject(name);
         go.inScene = false;
@@ -117,7 +112,7 @@ public sealed class AssetBundle : Object
         AddComponents(go, spec, added);
         foreach (var o in objects) AddComponents(byName[o.GetProperty("n").GetString()], o, added);
         foreach (var (component, c) in added) SetFields(component, c, byName);
-        return loaded[name] = go;
+        return go;
     }
 
     private void AddComponents(GameObject go, JsonElement spec, List<(Component, JsonElement)> added)
@@ -158,15 +153,12 @@ public sealed class AssetBundle : Object
 
     private object Read(JsonElement v, Type type, Dictionary<string, GameObject> byName)
     {
-        if (v.ValueKind == JsonValueKind.Null) return null;
         if (type == typeof(string)) return v.GetString();
         if (type == typeof(bool)) return v.GetBoolean();
-        if (type.IsEnum) return Enum.Parse(type, v.GetString());
         if (type.IsPrimitive) return Convert.ChangeType(v.GetDouble(), type, System.Globalization.CultureInfo.InvariantCulture);
         if (type == typeof(Vector3)) { var a = v.EnumerateArray().Select(e => e.GetSingle()).ToArray(); return new Vector3(a[0], a[1], a[2]); }
         if (type == typeof(Mesh)) return MeshOf(v.GetString(), byName);
         if (type == typeof(Material)) { var n = v.GetString(); return materials.TryGetValue(n, out var m) ? m : materials[n] = new Material(n); }
-        if (type == typeof(GameObject)) return byName[v.GetString()];
         if (typeof(Component).IsAssignableFrom(type)) return byName[v.GetString()].GetComponent(type);
         if (type.IsArray)
         {

@@ -39,32 +39,21 @@ public class Object
     public static bool operator !=(Object a, Object b) => !(a == b);
     public override bool Equals(object other) => other is Object o ? this == o : other is null && !this;
     public override int GetHashCode() => id;
-    public override string ToString() => name + " (" + GetType().FullName + ")";
 
     /// <summary>Destruction happens after the current phase of the frame, as in Unity.</summary>
     public static void Destroy(Object obj) { if (obj) EngineLoop.pendingDestroy.Add(obj); }
     public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
 
     public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object
-    {
-        switch (original)
-        {
-            case GameObject go: return (T)(Object)Cloner.Clone(go, parent);
-            case Component c:
-                var copy = Cloner.Clone(c.gameObject, parent);
-                return (T)(Object)copy.components[c.gameObject.components.IndexOf(c)];
-            default: throw new ArgumentException("Only GameObjects and components can be instantiated here.");
-        }
-    }
+    /// <summary>Copies a GameObject, the only kind of original here.</summary>
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)(Object)Cloner.Clone(original as GameObject, parent);
 
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
     {
         var found = new List<T>();
         foreach (var go in EngineLoop.scene)
         {
-            if (go.destroyed || !go.activeInHierarchy) continue;
-            if (go is T self) found.Add(self);
+            if (go.destroyed) continue;
             foreach (var c in go.components) if (c is T t && !c.destroyed) found.Add(t);
         }
         return found.ToArray();
@@ -75,10 +64,8 @@ public sealed class GameObject : Object
 {
     internal readonly List<Component> components = new List<Component>();
     internal bool inScene = true;
-    private bool active = true;
     public int layer;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         this.name = name;
@@ -88,23 +75,8 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; }
-    public GameObject gameObject => this;
-    public bool activeSelf => active;
-    public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-    public void SetActive(bool value)
-    {
-        if (active == value) return;
-        var before = Live();
-        active = value;
-        var after = Live();
-        foreach (var c in before.Except(after)) if (c is Behaviour b && b.enabled) b.Message("OnDisable");
-        foreach (var c in after.Except(before)) EngineLoop.Wake(c);
-    }
-
-    // Components whose messages currently run: in the scene and active in the hierarchy.
-    private List<Component> Live() =>
-        inScene && activeInHierarchy ? GetComponentsInChildren<Component>(false).ToList() : new List<Component>();
+    /// <summary>Nothing here deactivates an object.</summary>
+    public bool activeInHierarchy => true;
 
     internal void Attach(Component c)
     {
@@ -118,7 +90,7 @@ public sealed class GameObject : Object
     {
         var c = (Component)Activator.CreateInstance(type, true);
         Attach(c);
-        if (inScene && activeInHierarchy) EngineLoop.Wake(c);
+        if (inScene) EngineLoop.Wake(c);
         return c;
     }
 
@@ -129,15 +101,14 @@ public sealed class GameObject : Object
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
     {
         var found = new List<T>();
-        Collect(transform, includeInactive, found);
+        Collect(transform, found);
         return found.ToArray();
     }
 
-    private static void Collect<T>(Transform t, bool includeInactive, List<T> found)
+    private static void Collect<T>(Transform t, List<T> found)
     {
-        if (!t || !includeInactive && !t.gameObject.activeSelf) return;
         foreach (var c in t.gameObject.components) if (c is T v && !c.destroyed) found.Add(v);
-        foreach (var child in t.children.ToArray()) Collect(child, includeInactive, found);
+        foreach (var child in t.children.ToArray()) Collect(child, found);
     }
 }
 
@@ -170,8 +141,7 @@ public class Component : Object
         if (this is not MonoBehaviour) return false;
         var m = Find(GetType(), message);
         if (m == null) return false;
-        try { m.Invoke(this, null); }
-        catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        m.Invoke(this, null);
         return true;
     }
 }
@@ -186,11 +156,11 @@ public class Behaviour : Component
         {
             if (m_Enabled == value) return;
             m_Enabled = value;
-            if (!awoken || !gameObject.inScene || !gameObject.activeInHierarchy) return;
+            if (!awoken || !gameObject.inScene) return;
             Message(value ? "OnEnable" : "OnDisable");
         }
     }
-    public bool isActiveAndEnabled => m_Enabled && !destroyed && gameObject.inScene && gameObject.activeInHierarchy;
+    public bool isActiveAndEnabled => m_Enabled && !destroyed && gameObject.inScene;
 }
 
 public class YieldInstruction { }
@@ -205,7 +175,6 @@ public sealed class Coroutine : YieldInstruction
     internal bool Ready => waiting switch
     {
         AsyncOperation op => op.isDone,
-        Coroutine c => c.done,
         _ => true,
     };
 
@@ -215,10 +184,7 @@ public sealed class Coroutine : YieldInstruction
         while (stack.Count > 0)
         {
             var top = stack.Peek();
-            bool more;
-            try { more = top.MoveNext(); }
-            catch (Exception e) { Debug.LogException(e); done = true; return; }
-            if (!more) { stack.Pop(); continue; }
+            if (!top.MoveNext()) { stack.Pop(); continue; }
             if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
             waiting = top.Current;
             return;
@@ -241,7 +207,7 @@ public class MonoBehaviour : Behaviour
     }
 }
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal readonly List<Transform> children = new List<Transform>();
     private Transform parentTransform;
@@ -250,7 +216,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localScale = Vector3.one;
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
-    public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
     public void SetParent(Transform value, bool worldPositionStays = true)
     {
@@ -273,7 +238,6 @@ public class Transform : Component, IEnumerable
     }
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
@@ -323,7 +287,6 @@ public static class Debug
 {
     public static void LogWarning(object message) => Console.Out.WriteLine("[Warning: Unity] " + message);
     public static void LogError(object message) => Console.Out.WriteLine("[Error: Unity] " + message);
-    public static void LogException(Exception e) => Console.Out.WriteLine("[Error: Unity] " + e);
 }
 
 /// <summary>
@@ -385,7 +348,7 @@ public static class EngineLoop
         Run("Update", true);
         foreach (var c in coroutines.ToList())
         {
-            if (!c.owner || !c.owner.gameObject.activeInHierarchy) { c.done = true; coroutines.Remove(c); continue; }
+            if (!c.owner) { c.done = true; coroutines.Remove(c); continue; }
             if (!c.Ready) continue;
             c.Advance();
             if (c.done) coroutines.Remove(c);
@@ -423,19 +386,15 @@ public static class EngineLoop
             scene.Remove(go);
             return;
         }
-        if (obj is Transform t) { DestroyNow(t.gameObject); return; }
-        if (obj is Component comp)
-        {
-            var live = comp.awoken && comp.gameObject.inScene && comp.gameObject.activeInHierarchy;
-            if (live && comp is Behaviour b && b.enabled) comp.Message("OnDisable");
-            if (comp.awoken) comp.Message("OnDestroy");
-            comp.destroyed = true;
-            comp.gameObject.components.Remove(comp);
-            if (comp is MonoBehaviour mb) { behaviours.Remove(mb); coroutines.RemoveAll(c => c.owner == mb); }
-            if (comp is Collider col) colliders.Remove(col);
-            return;
-        }
-        obj.destroyed = true;
+        // Only GameObjects and components are destroyed here.
+        var comp = (Component)obj;
+        var live = comp.awoken && comp.gameObject.inScene;
+        if (live && comp is Behaviour b && b.enabled) comp.Message("OnDisable");
+        if (comp.awoken) comp.Message("OnDestroy");
+        comp.destroyed = true;
+        comp.gameObject.components.Remove(comp);
+        if (comp is MonoBehaviour mb) { behaviours.Remove(mb); coroutines.RemoveAll(c => c.owner == mb); }
+        if (comp is Collider col) colliders.Remove(col);
     }
 
     /// <summary>Destroys every scene object, as leaving the scene would; time runs on, as in one process.</summary>
@@ -458,15 +417,13 @@ internal static class Cloner
         foreach (var pair in map)
             if (pair.Key is Component from && from is not Transform)
                 CopyFields(from, pair.Value, map);
-        if (root.activeInHierarchy)
-            foreach (var c in root.GetComponentsInChildren<Component>(false)) if (c is not Transform) EngineLoop.Wake(c);
+        foreach (var c in root.GetComponentsInChildren<Component>(false)) if (c is not Transform) EngineLoop.Wake(c);
         return root;
     }
 
     private static GameObject Copy(GameObject source, Transform parent, Dictionary<Object, Object> map, bool isRoot)
     {
         var go = new GameObject(isRoot ? source.name + "(Clone)" : source.name) { layer = source.layer };
-        if (!source.activeSelf) go.SetActive(false);
         map[source] = go; map[source.transform] = go.transform;
         go.transform.SetParent(parent, false);
         go.transform.localPosition = source.transform.localPosition;
@@ -484,17 +441,14 @@ internal static class Cloner
     }
 
     internal static bool Serialized(FieldInfo f) =>
-        !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized &&
+        !f.IsInitOnly && !f.IsNotSerialized &&
         (f.IsPublic || f.IsDefined(typeof(SerializeField))) && SerializableType(f.FieldType);
 
+    // The field types here: values, strings, engine objects, [Serializable] classes and arrays of them.
     private static bool SerializableType(Type t)
     {
-        if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
-        if (t.IsArray) return t.GetArrayRank() == 1 && SerializableType(t.GetElementType());
-        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return SerializableType(t.GetGenericArguments()[0]);
-        if (t.IsValueType) return !t.IsPointer && !t.IsGenericType;
-        return t.IsSerializable && !t.IsAbstract && !t.IsGenericType && !typeof(Delegate).IsAssignableFrom(t)
-            && !(t.Namespace ?? "").StartsWith("System");
+        if (t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+        return t.IsArray ? SerializableType(t.GetElementType()) : t.IsSerializable;
     }
 
     internal static IEnumerable<FieldInfo> SerializedFields(Type type)
@@ -519,14 +473,10 @@ internal static class Cloner
                 var array = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                 for (var i = 0; i < a.Length; i++) array.SetValue(Value(a.GetValue(i), map), i);
                 return array;
-            case IList list when v.GetType().IsGenericType:
-                var result = (IList)Activator.CreateInstance(v.GetType());
-                foreach (var item in list) result.Add(Value(item, map));
-                return result;
         }
         var type = v.GetType();
-        if (type.IsPrimitive || type.IsEnum) return v;
-        var clone = type.IsValueType ? v : Activator.CreateInstance(type, true);
+        if (type.IsValueType) return v;
+        var clone = Activator.CreateInstance(type, true);
         foreach (var f in SerializedFields(type)) f.SetValue(clone, Value(f.GetValue(v), map));
         return clone;
     }

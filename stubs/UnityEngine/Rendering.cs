@@ -28,7 +28,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => values[id] = new Vector4(value, 0, 0, 0);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetVector(int id, Vector4 value) => values[id] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public float GetFloat(int id) => values.TryGetValue(id, out var v) ? v.x : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Vector4 GetVector(int id) => values.TryGetValue(id, out var v) ? v : default;
@@ -54,8 +53,8 @@ namespace UnityEngine
         private readonly Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool forceRenderingOff;
-        /// <summary>Drawn by some camera: enabled, active and not forced off.</summary>
-        public bool isVisible => m_Enabled && !forceRenderingOff && gameObject.inScene && gameObject.activeInHierarchy;
+        /// <summary>Drawn by some camera: enabled, in the scene and not forced off.</summary>
+        public bool isVisible => m_Enabled && !forceRenderingOff && gameObject.inScene;
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
         public void GetSharedMaterials(List<Material> materials) { materials.Clear(); materials.AddRange(m_Materials); }
 
@@ -180,8 +179,7 @@ namespace UnityEngine
             foreach (var c in EngineLoop.colliders)
             {
                 if (count >= results.Length) break;
-                if (c is not BoxCollider box || !box || !box.enabled || !box.gameObject.inScene || !box.gameObject.activeInHierarchy
-                    || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                if (c is not BoxCollider box || !box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 var toLocal = box.transform.worldToLocalMatrix;
                 var o = toLocal.MultiplyPoint3x4(origin);
                 var d = toLocal.MultiplyVector(dir);
