@@ -193,7 +193,6 @@ public struct Quaternion
         var d = Mathf.Min(Mathf.Abs(Dot(a.normalized, b.normalized)), 1f);
         return d > 1f - 1e-6f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
     }
-
 }
 
 /// <summary>Column-vector matrix: m[row, column]; the last column holds the translation.</summary>
