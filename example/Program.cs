@@ -42,6 +42,7 @@ public static class Program
             var ahead = frames * World.FrameSeconds * 1000 - clock.ElapsedMilliseconds;
             if (ahead > 0) Thread.Sleep((int)ahead);
         }
+        world.Step(); // one more frame, so what the last commands asked for is printed
         world.Close();
         return 0;
     }
