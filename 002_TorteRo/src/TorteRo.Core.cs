@@ -235,7 +235,7 @@ namespace TorteRo
                                     }
                                 }
                             }
-                            else Warning = "Model cache conversion did not complete: " + convert.humanReadableResult;
+                            else if (!convert.success) Warning = "Model cache conversion did not complete: " + convert.humanReadableResult;
                         }
                     }
                 }
