@@ -41,12 +41,12 @@ static readonly Dictionary<ulong,Entry> ledger=new();
 static StartOfRound? scene;
 static bool phaseSeeded,inShipPhase;
 internal static void Tick(){
-StartOfRound? now=StartOfRound.Instance;
+StartOfRound? current=StartOfRound.Instance;
 // A new StartOfRound means a new scene; all per-player state, rig caches and scan arrays are
 // dropped before anything reads them.
-if(scene!=now){Clear();scene=now;}
-if(!now)return;
-bool ship=now.inShipPhase;
+if(scene!=current){Clear();scene=current;}
+if(!current)return;
+bool ship=current.inShipPhase;
 // NewRound fires only on the ship-to-landing edge, and only after one tick has seeded the phase,
 // so the first tick after a reset never counts as a new round.
 if(phaseSeeded&&inShipPhase&&!ship)foreach(Entry e in ledger.Values)e.Rules.NewRound(e.Player&&e.Player!.isInHangarShipRoom);
@@ -95,7 +95,7 @@ else{
 // Matching by type-name suffix lets a chest-gaze component from another assembly supply its
 // breasts list through reflection.
 MonoBehaviour? authored=m.GetComponentsInChildren<MonoBehaviour>(true).FirstOrDefault(c=>c&&c.GetType().Name.EndsWith("ChestGazeTarget",System.StringComparison.Ordinal));
-if(authored){object? names=TelvaVioRuntimeMembers.Read(authored,"breasts");if(names is Transform[] nested)built.Breasts=nested.Where(t=>t).ToArray();}
+if(authored){object? breasts=TelvaVioRuntimeMembers.Read(authored,"breasts");if(breasts is Transform[] nested)built.Breasts=nested.Where(t=>t).ToArray();}
 Transform[] bones=m.GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(s=>s.bones).Where(b=>b).Distinct().ToArray();
 // The two shortest matching names are kept, which tends to prefer the base breast bones over their
 // child bones. The "upper" exclusion binds only to the last name test.

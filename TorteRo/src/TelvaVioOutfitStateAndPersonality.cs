@@ -231,7 +231,7 @@ namespace TorteRo
             // The common selection is evaluated before the early returns. This keeps its timers
             // advancing even when a higher-priority state wins.
             TelvaVioExpression common = this.common.Choose(c.Common, now);
-            bool bottan = character == "ShishiroBotan";
+            bool botan = character == "ShishiroBotan";
             // The order of these checks is the priority. Dead, stunned and critical override every
             // timed reaction, so moving a line changes which face wins.
             if (c.Common.Dead) return new TelvaVioFaceState(TelvaVioExpression.Dead);
@@ -241,14 +241,14 @@ namespace TorteRo
             // then fades linearly across the last second. Example: 3.5 seconds after damage, (4 -
             // 3.5) * 255 = 127. The Max of 1 keeps Strength above zero, because a reaction with
             // zero strength fails Valid.
-            if (bottan && now >= damageAt && now < damageAt + 4)
+            if (botan && now >= damageAt && now < damageAt + 4)
             { byte strength = now < damageAt + 3 ? (byte)255 : (byte)Math.Max(1, Math.Min(255, (damageAt + 4 - now) * 255)); return new TelvaVioFaceState(TelvaVioExpression.Hurt, TelvaVioReaction.Angry, strength); }
             if (common == TelvaVioExpression.Hurt) return new TelvaVioFaceState(common);
-            if (!bottan && c.Common.Unsafe) return new TelvaVioFaceState(TelvaVioExpression.Frightened, TelvaVioReaction.Panic);
-            if (bottan && now < firingUntil) return new TelvaVioFaceState(TelvaVioExpression.Happy, TelvaVioReaction.Firing);
-            if (now < smugUntil) return new TelvaVioFaceState(TelvaVioExpression.Content, bottan ? TelvaVioReaction.Smug : character == "YukihanaLamy" ? TelvaVioReaction.Cheeky : TelvaVioReaction.Sheepish);
-            if (bottan && now < loveUntil) return new TelvaVioFaceState(TelvaVioExpression.Happy, TelvaVioReaction.GunLove);
-            if (bottan && (c.Common.Unsafe || c.ScaredFriend)) return new TelvaVioFaceState(TelvaVioExpression.VeryHappy, TelvaVioReaction.Laughing);
+            if (!botan && c.Common.Unsafe) return new TelvaVioFaceState(TelvaVioExpression.Frightened, TelvaVioReaction.Panic);
+            if (botan && now < firingUntil) return new TelvaVioFaceState(TelvaVioExpression.Happy, TelvaVioReaction.Firing);
+            if (now < smugUntil) return new TelvaVioFaceState(TelvaVioExpression.Content, botan ? TelvaVioReaction.Smug : character == "YukihanaLamy" ? TelvaVioReaction.Cheeky : TelvaVioReaction.Sheepish);
+            if (botan && now < loveUntil) return new TelvaVioFaceState(TelvaVioExpression.Happy, TelvaVioReaction.GunLove);
+            if (botan && (c.Common.Unsafe || c.ScaredFriend)) return new TelvaVioFaceState(TelvaVioExpression.VeryHappy, TelvaVioReaction.Laughing);
             if (c.Stars) return new TelvaVioFaceState(TelvaVioExpression.VeryHappy, TelvaVioReaction.Stars);
             if (character == "YukihanaLamy" && c.Hearts) return new TelvaVioFaceState(TelvaVioExpression.Happy, TelvaVioReaction.Hearts);
             if (character == "YukihanaLamy" && c.Cheeky) return new TelvaVioFaceState(TelvaVioExpression.Happy, TelvaVioReaction.Cheeky);

@@ -25,13 +25,12 @@ namespace TorteRo
             // Inherit the source's lighting context first.
             GetComponent<TelvaVioAdaptiveLighting>()?.InheritContext(
                 source.GetComponent<TelvaVioAdaptiveLighting>());
-            // Despite its name, this map holds bones on this body, keyed by name. The first bone
-            // found with a given name wins, so a duplicate name deeper in the hierarchy is never
-            // driven.
-            var sourceBoneCandidates = new Dictionary<string, Transform>();
+            // Bones on this body, keyed by name. The first bone found with a given name wins, so a
+            // duplicate name deeper in the hierarchy is never driven.
+            var targetBoneCandidates = new Dictionary<string, Transform>();
             foreach (var bone in GetComponentsInChildren<Transform>(true))
-                if (!sourceBoneCandidates.ContainsKey(bone.name))
-                    sourceBoneCandidates[bone.name] = bone;
+                if (!targetBoneCandidates.ContainsKey(bone.name))
+                    targetBoneCandidates[bone.name] = bone;
             var sourceUsed = new List<Transform>();
             var targetUsed = new List<Transform>();
             var pairedBones = new HashSet<Transform>();
@@ -48,7 +47,7 @@ namespace TorteRo
                         // Once a node has been paired, all of its parents have been handled too,
                         // so the walk up the chain can stop early.
                         if (!pairedBones.Add(node)) break;
-                        if (sourceBoneCandidates.TryGetValue(node.name, out var counterpart))
+                        if (targetBoneCandidates.TryGetValue(node.name, out var counterpart))
                         {
                             sourceUsed.Add(node);
                             targetUsed.Add(counterpart);

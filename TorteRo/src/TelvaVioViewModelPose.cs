@@ -235,8 +235,8 @@ public sealed class TelvaVioViewModelPose : MonoBehaviour
                             var tip = avatar.GetBoneTransform(thirdFinger[digit]);
                             if (!proximal || !middle || !tip) continue;
                             if (!source.TryGetValue("finger" + (digit + 1) + "." + suffix, out var sourceFinger)
-                                || !source.TryGetValue("finger" + (digit + 1) + "." + suffix + ".001", out var finger)
-                                || !neutral.ContainsKey(sourceFinger) || !neutral.ContainsKey(finger)
+                                || !source.TryGetValue("finger" + (digit + 1) + "." + suffix + ".001", out var sourceFingerMiddle)
+                                || !neutral.ContainsKey(sourceFinger) || !neutral.ContainsKey(sourceFingerMiddle)
                                 || !targetNeutral.ContainsKey(proximal) || !targetNeutral.ContainsKey(middle)) continue;
 
                             var sourcePalmFrame = palm.SourceBindFrame;
@@ -249,7 +249,7 @@ public sealed class TelvaVioViewModelPose : MonoBehaviour
                             fingers.Add(new Finger
                             {
                                 Source = sourceFinger,
-                                SourceMiddle = finger,
+                                SourceMiddle = sourceFingerMiddle,
                                 Proximal = proximal,
                                 Middle = middle,
                                 Tip = tip,
@@ -260,7 +260,7 @@ public sealed class TelvaVioViewModelPose : MonoBehaviour
                                     * neutral[sourceFinger].rotation) * (Quaternion.Inverse(targetPalmFrame)
                                     * targetNeutral[proximal].rotation),
                                 MiddleOffset = Quaternion.Inverse(Quaternion.Inverse(sourcePalmFrame)
-                                    * neutral[finger].rotation) * (Quaternion.Inverse(targetPalmFrame)
+                                    * neutral[sourceFingerMiddle].rotation) * (Quaternion.Inverse(targetPalmFrame)
                                     * targetNeutral[middle].rotation)
                             });
                         }
@@ -447,8 +447,8 @@ internal static class GarneNexPerformance
     internal static float DistanceSquared(Vector3 point)
     {
         var distance = float.PositiveInfinity;
-        var start = StartOfRound.Instance;
-        var player = start ? start.localPlayerController : null;
+        var round = StartOfRound.Instance;
+        var player = round ? round.localPlayerController : null;
         if (player)
         {
             distance = (player.transform.position - point).sqrMagnitude;
