@@ -40,12 +40,12 @@ namespace TorteRo
         /// Rejects bits outside the character's allowed set and, for index 2, a counter in bits 2-4
         /// of 5 or more, because that counter only takes the values 0-4.
         /// </summary>
-        public static bool Valid(byte c, byte mask) { return c < 4 && (mask & (byte)~AllowedMask(c)) == 0 && (c != 2 || ((mask >> 2) & 7) < 5); }
+        public static bool Valid(byte c, byte mask) { return c < Characters.Length && (mask & ~AllowedMask(c)) == 0 && (c != 2 || ((mask >> 2) & 7) < 5); }
         /// <summary>
         /// Drops disallowed bits first; if the rest is still invalid (a counter of 5-7), the whole
         /// mask falls back to 0 instead of keeping a partial value.
         /// </summary>
-        public static byte Normalize(int c, byte mask) { byte value = (byte)(mask & AllowedMask(c)); return c >= 0 && c < 4 && Valid((byte)c, value) ? value : (byte)0; }
+        public static byte Normalize(int c, byte mask) { byte value = (byte)(mask & AllowedMask(c)); return c >= 0 && c < Characters.Length && Valid((byte)c, value) ? value : (byte)0; }
         /// <summary>
         /// Only the client that owns the player may change that player's state, and only with a
         /// valid mask.
@@ -53,7 +53,7 @@ namespace TorteRo
         public static bool Authorized(ulong sender, ulong owner, byte c, byte mask) { return sender == owner && Valid(c, mask); }
         public static byte Next(int c, int control, byte state)
         {
-            if (c < 0 || c >= 4 || control < 0 || control >= Controls[c].Length || string.IsNullOrEmpty(Controls[c][control])) return state;
+            if (c < 0 || c >= Characters.Length || control < 0 || control >= Controls[c].Length || string.IsNullOrEmpty(Controls[c][control])) return state;
             state = Normalize(c, state);
             // Index 2, slot 2 cycles the counter in bits 2-4 through 0..4 and keeps the other
             // bits; for example a counter of 4 becomes 0, so 0b10010 becomes 0b00010.
@@ -147,12 +147,12 @@ namespace TorteRo
             manager.OnClientDisconnectCallback += Disconnected;
             // A client asks the host for existing outfits once it has registered, because states
             // sent before that are lost.
-            if (!manager.IsServer) Send(SnapshotRequest, new TelvaVioOutfitRecord(), 0UL);
+            if (!manager.IsServer) Send(SnapshotRequest, new TelvaVioOutfitRecord(), NetworkManager.ServerClientId);
         }
         /// <summary>
         /// Client 0 is the host itself and already has the store.
         /// </summary>
-        private static void Connected(ulong client) { if (manager && manager.IsServer && client != 0) Snapshot(client); }
+        private static void Connected(ulong client) { if (manager && manager.IsServer && client != NetworkManager.ServerClientId) Snapshot(client); }
         private static void Disconnected(ulong client)
         {
             // Runs on host and client alike; the host also tells the other clients so their copies
@@ -160,7 +160,7 @@ namespace TorteRo
             store.RemoveOwner(client);
             if (!manager || !manager.IsServer) return;
             foreach (ulong remaining in manager.ConnectedClientsIds)
-                if (remaining != 0 && remaining != client) Send(OwnerRemoved, new TelvaVioOutfitRecord { Owner = client }, remaining);
+                if (remaining != NetworkManager.ServerClientId && remaining != client) Send(OwnerRemoved, new TelvaVioOutfitRecord { Owner = client }, remaining);
         }
         private static PlayerControllerB Player(ulong id)
         {
@@ -185,7 +185,7 @@ namespace TorteRo
                 return;
             }
             // Only the host (sender 0) can make a client drop records.
-            if (kind == OwnerRemoved) { if (!manager.IsServer && sender == 0UL) store.RemoveOwner(owner); return; }
+            if (kind == OwnerRemoved) { if (!manager.IsServer && sender == NetworkManager.ServerClientId) store.RemoveOwner(owner); return; }
             if (kind != StateMessage || !TelvaVioOutfitProtocol.Valid(character, mask)) return;
             TelvaVioOutfitRecord record = new TelvaVioOutfitRecord { PlayerId = player, Owner = owner, Character = character, Mask = mask, Revision = revision };
             if (manager.IsServer)
@@ -196,7 +196,7 @@ namespace TorteRo
                 if (!body || owner != body.OwnerClientId || !store.Accept(sender, body.OwnerClientId, record)) return;
                 Broadcast(record);
             }
-            else if (sender == 0UL)
+            else if (sender == NetworkManager.ServerClientId)
             {
                 PlayerControllerB body = Player(player);
                 // A client trusts only the host's relay, but still checks body ownership before
@@ -221,7 +221,7 @@ namespace TorteRo
         /// <summary>
         /// The host skips itself (client 0), since it already stored the record.
         /// </summary>
-        private static void Broadcast(TelvaVioOutfitRecord record) { foreach (ulong client in manager.ConnectedClientsIds) if (client != 0) Send(StateMessage, record, client); }
+        private static void Broadcast(TelvaVioOutfitRecord record) { foreach (ulong client in manager.ConnectedClientsIds) if (client != NetworkManager.ServerClientId) Send(StateMessage, record, client); }
         private static void Snapshot(ulong client) { foreach (TelvaVioOutfitRecord record in store.Snapshot()) Send(StateMessage, record, client); }
         public static void Publish(PlayerControllerB player, string character, byte mask, bool changed)
         {
@@ -232,13 +232,13 @@ namespace TorteRo
             if (index < 0 || !TelvaVioOutfitProtocol.Valid((byte)index, mask)) return;
             // The revision goes up only on a real change; periodic republishes send the same
             // revision, which Accept takes because the mask matches.
-            uint revision = (uint)(store.TryGet(player.playerClientId, (byte)index, out TelvaVioOutfitRecord old) ? old.Revision : 0) + (changed ? 1U : 0U);
+            uint revision = (store.TryGet(player.playerClientId, (byte)index, out TelvaVioOutfitRecord old) ? old.Revision : 0) + (changed ? 1U : 0U);
             TelvaVioOutfitRecord record = new TelvaVioOutfitRecord { PlayerId = player.playerClientId, Owner = player.OwnerClientId, Character = (byte)index, Mask = mask, Revision = revision };
             // Stored locally first so the wearer's own view updates without waiting for the
             // network.
             store.Accept(player.OwnerClientId, player.OwnerClientId, record);
             if (!manager) return;
-            if (manager.IsServer) Broadcast(record); else Send(StateMessage, record, 0UL);
+            if (manager.IsServer) Broadcast(record); else Send(StateMessage, record, NetworkManager.ServerClientId);
         }
         public static void Clear()
         {
@@ -276,8 +276,7 @@ namespace TorteRo
             foreach (string character in TelvaVioOutfitProtocol.Characters)
                 foreach (string old in new[] { "TeethKey", "HideTeethKey" })
                     config.Remove(config.Bind("Outfits." + character, old, Key.None, (ConfigDescription)null).Definition);
-            ConfigEntry<Key> oldRaisedEars = config.Bind("Outfits.YukihanaLamy", "RaisedEarsKey", Key.F6, (ConfigDescription)null);
-            config.Remove(oldRaisedEars.Definition);
+            config.Remove(config.Bind("Outfits.YukihanaLamy", "RaisedEarsKey", Key.F6, (ConfigDescription)null).Definition);
             ConfigEntry<Key> oldJacket = config.Bind("Outfits.YukihanaLamy", "JacketKey", Key.F8, (ConfigDescription)null);
             // An old Lamy jacket key that was changed by the player carries over; the old default
             // F8 maps to the new default F6.

@@ -287,6 +287,6 @@ namespace TorteRo
         /// character index of 4 or more, are rejected.
         /// </summary>
         public static bool Valid(byte character, TelvaVioFaceState s)
-        { if(character>=4||(byte)s.Expression>6||(byte)s.Reaction>14)return false; if(s.Expression==TelvaVioExpression.Dead&&s.Reaction!=TelvaVioReaction.None)return false; if((s.Reaction==TelvaVioReaction.None)!=(s.Strength==0))return false; if((s.Reaction==TelvaVioReaction.Angry||s.Reaction==TelvaVioReaction.GunLove||s.Reaction==TelvaVioReaction.Firing||s.Reaction==TelvaVioReaction.Smug||s.Reaction==TelvaVioReaction.Laughing)&&character!=2)return false; if((s.Reaction==TelvaVioReaction.Hearts||s.Reaction==TelvaVioReaction.Cheeky)&&character!=3)return false; return true; }
+        { if(character>=Plugin.Ids.Length||s.Expression>TelvaVioExpression.Dead||s.Reaction>TelvaVioReaction.Performing)return false; if(s.Expression==TelvaVioExpression.Dead&&s.Reaction!=TelvaVioReaction.None)return false; if((s.Reaction==TelvaVioReaction.None)!=(s.Strength==0))return false; if((s.Reaction==TelvaVioReaction.Angry||s.Reaction==TelvaVioReaction.GunLove||s.Reaction==TelvaVioReaction.Firing||s.Reaction==TelvaVioReaction.Smug||s.Reaction==TelvaVioReaction.Laughing)&&character!=2)return false; if((s.Reaction==TelvaVioReaction.Hearts||s.Reaction==TelvaVioReaction.Cheeky)&&character!=3)return false; return true; }
     }
 }

@@ -293,7 +293,7 @@ public sealed class TelvaVioReactionFace : MonoBehaviour
         float dt = Time.deltaTime;
         // The mixer only steps when the shared budget allows this frame; dt may be adjusted by the
         // budget to cover skipped frames.
-        if (visualBudget.Begin(this, ref dt, out bool close)) mixer.Step(Character, State, dt, false);
+        if (visualBudget.Begin(this, ref dt, out _)) mixer.Step(Character, State, dt, false);
     }
 
     internal bool EyeDirection(Vector3 origin, Vector3 baseline, out Vector3 direction)
@@ -335,7 +335,7 @@ internal static class TelvaVioExpressionNetwork
     {
         // A new round object means every cached record and handler belongs to the old session, so
         // everything is cleared and the next check runs at once.
-        if ((UnityEngine.Object)round != (UnityEngine.Object)StartOfRound.Instance) { Clear(); round = StartOfRound.Instance; nextCheck = 0f; }
+        if (round != StartOfRound.Instance) { Clear(); round = StartOfRound.Instance; nextCheck = 0f; }
         if (UnityEngine.Time.unscaledTime < nextCheck) return;
         nextCheck = UnityEngine.Time.unscaledTime + .25f;
         NetworkManager m = NetworkManager.Singleton;
@@ -350,7 +350,7 @@ internal static class TelvaVioExpressionNetwork
         manager.OnClientDisconnectCallback += Disconnected;
         // A joining client asks the server for the current faces instead of waiting for each
         // wearer's next heartbeat.
-        if (!manager.IsServer) Send(SnapshotRequest, default, 0UL);
+        if (!manager.IsServer) Send(SnapshotRequest, default, NetworkManager.ServerClientId);
     }
 
     private static void Connected(ulong client) { if (manager && manager.IsServer && client != NetworkManager.ServerClientId) Snapshot(client); }

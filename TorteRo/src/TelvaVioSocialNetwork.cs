@@ -67,7 +67,7 @@ namespace TorteRo
                 // A joining client asks the host for the current fear state instead of waiting up
                 // to a second for each owner's next presence message.
                 if (!manager.IsServer)
-                    Send(Request, new TelvaVioFearRecord(), 0, 0);
+                    Send(Request, new TelvaVioFearRecord(), 0, NetworkManager.ServerClientId);
             }
             var local = StartOfRound.Instance ? StartOfRound.Instance.localPlayerController
                 : null;
@@ -90,7 +90,7 @@ namespace TorteRo
             // sender-equals-owner rule passes.
             store.Accept(value.Owner, value.Owner, value, now);
             if (manager.IsServer) Broadcast(Presence, value, 0);
-            else Send(Presence, value, 0, 0);
+            else Send(Presence, value, 0, NetworkManager.ServerClientId);
         }
         internal static bool Afraid(PlayerControllerB p)
             => p && store.TryGet(p.playerClientId, p.OwnerClientId,
@@ -116,7 +116,7 @@ namespace TorteRo
                 ApplyHit(attacker.playerClientId);
                 Broadcast(TeammateHit, value, attacker.playerClientId);
             }
-            else if (manager) Send(TeammateHit, value, attacker.playerClientId, 0);
+            else if (manager) Send(TeammateHit, value, attacker.playerClientId, NetworkManager.ServerClientId);
         }
         private static void ApplyHit(ulong id)
         {
@@ -146,7 +146,7 @@ namespace TorteRo
             if (kind == Removed)
             {
                 // Removal is obeyed only when it comes from the host (client 0).
-                if (!manager.IsServer && sender == 0) store.Remove(owner);
+                if (!manager.IsServer && sender == NetworkManager.ServerClientId) store.Remove(owner);
                 return;
             }
             var player = Player(playerId);
@@ -166,7 +166,7 @@ namespace TorteRo
                     if (store.Accept(sender, player.OwnerClientId, value,
                         Time.unscaledTime)) Broadcast(Presence, value, 0);
                 }
-                else if (sender == 0)
+                else if (sender == NetworkManager.ServerClientId)
                     store.Accept(owner, player.OwnerClientId, value,
                         Time.unscaledTime);
             }
@@ -180,7 +180,7 @@ namespace TorteRo
                     ApplyHit(target);
                     Broadcast(TeammateHit, value, target);
                 }
-                else if (!manager.IsServer && sender == 0) ApplyHit(target);
+                else if (!manager.IsServer && sender == NetworkManager.ServerClientId) ApplyHit(target);
             }
         }
         private static void Send(byte kind, TelvaVioFearRecord value, ulong target,
@@ -205,7 +205,7 @@ namespace TorteRo
             // Client 0 is the host itself and has already applied the record locally, so it is
             // skipped.
             foreach (var id in manager.ConnectedClientsIds)
-                if (id != 0) Send(kind, value, target, id);
+                if (id != NetworkManager.ServerClientId) Send(kind, value, target, id);
         }
         private static void Snapshot(ulong client)
         {
@@ -214,7 +214,7 @@ namespace TorteRo
         }
         private static void Connected(ulong client)
         {
-            if (manager && manager.IsServer && client != 0) Snapshot(client);
+            if (manager && manager.IsServer && client != NetworkManager.ServerClientId) Snapshot(client);
         }
         private static void Disconnected(ulong owner)
         {

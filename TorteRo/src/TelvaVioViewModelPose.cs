@@ -241,11 +241,6 @@ public sealed class TelvaVioViewModelPose : MonoBehaviour
 
                             var sourcePalmFrame = palm.SourceBindFrame;
                             var targetPalmFrame = palm.TargetBindFrame;
-                            // Rest rotations are read from the live local pose at bind time, not
-                            // from bind poses, so Bind should run while the model is in its
-                            // neutral pose.
-                            var middleRest = middle.localRotation;
-                            var tipRest = tip.localRotation;
                             fingers.Add(new Finger
                             {
                                 Source = sourceFinger,
@@ -254,8 +249,11 @@ public sealed class TelvaVioViewModelPose : MonoBehaviour
                                 Middle = middle,
                                 Tip = tip,
                                 Palm = palm,
-                                MiddleRest = middleRest,
-                                TipRest = tipRest,
+                                // Rest rotations are read from the live local pose at bind
+                                // time, not from bind poses, so Bind should run while the model
+                                // is in its neutral pose.
+                                MiddleRest = middle.localRotation,
+                                TipRest = tip.localRotation,
                                 ProximalOffset = Quaternion.Inverse(Quaternion.Inverse(sourcePalmFrame)
                                     * neutral[sourceFinger].rotation) * (Quaternion.Inverse(targetPalmFrame)
                                     * targetNeutral[proximal].rotation),
